@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ElroRen.App.Views;
+
+public partial class RenewView : UserControl
+{
+    public RenewView()
+    {
+        InitializeComponent();
+    }
+}

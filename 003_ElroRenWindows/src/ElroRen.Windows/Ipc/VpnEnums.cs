@@ -1,0 +1,13 @@
+namespace ElroRen.Core.Models
+{
+    // Lifecycle states for the VPN tunnel
+    public enum VpnState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting,
+        Error,
+        Reconnecting,
+    }
+}

@@ -65,7 +65,7 @@ internal static class AdapterMonitor
         return iface is not null && iface.OperationalStatus == OperationalStatus.Up;
     }
 
-    public static (long Rx, long Tx)? GetStats(string adapterName)
+    public static (long RxBytes, long TxBytes)? GetStats(string adapterName)
     {
         var iface = Find(adapterName);
         if (iface is null) return null;

@@ -7,25 +7,6 @@ using Microsoft.Extensions.Logging;
 
 namespace ElroRen.Service;
 
-/// <summary>Подменяемые при тестах зависимости VpnManager (время, проверка сети, ядра).</summary>
-public sealed class VpnManagerHooks
-{
-    /// <summary>Источник монотонного времени.</summary>
-    public Func<TimeSpan>? Clock { get; init; }
-
-    /// <summary>Единица расписания реконнекта (задержки и окно попыток).</summary>
-    public TimeSpan? TimeUnit { get; init; }
-
-    /// <summary>Проверка доступности интернета.</summary>
-    public Func<bool>? IsNetworkAvailable { get; init; }
-
-    /// <summary>Фабрика ядра по протоколу (тесты подставляют фейковое ядро).</summary>
-    public Func<VpnProtocol, IVpnCore>? CreateCore { get; init; }
-
-    /// <summary>Снятие осиротевших ядер (тесты не убивают процессы хоста).</summary>
-    public Func<Task>? KillOrphans { get; init; }
-}
-
 /// <summary>
 /// Владелец одного активного туннеля и единственный источник правды о состоянии VPN:
 /// держит текущее ядро, сериализует подключение/отключение и разворачивает сбои

@@ -18,6 +18,13 @@ public sealed class ApiException : Exception
 
     private const int MaxLength = 300;
 
+    public ApiException(HttpStatusCode statusCode, string body, string? message = null)
+        : base(message ?? FriendlyMessage(statusCode, body))
+    {
+        StatusCode = statusCode;
+        Body = body;
+    }
+
     public HttpStatusCode StatusCode { get; }
     public string Body { get; }
 

@@ -14,4 +14,6 @@ public enum IpcOp
     Status,
     Connect,
     Disconnect,
+    GetState,
+    GetLastError,
 }

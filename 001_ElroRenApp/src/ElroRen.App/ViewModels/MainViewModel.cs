@@ -200,6 +200,24 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>Отправить подключение; сетевые ошибки повторяются, только если просили (автоподключение на холодном старте).</summary>
+    private async Task SendConnectWithRetryAsync(PublicServer server, bool retryNetworkErrors, CancellationToken ct)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await SendConnectAsync(server, ct);
+                return;
+            }
+            catch (ApiNetworkException ex) when (retryNetworkErrors && attempt < AutoConnectAttempts)
+            {
+                AppLog.Info($"Сеть ещё не готова ({ex.Message}) — повтор подключения, попытка {attempt + 1}");
+                await Task.Delay(AutoConnectRetryDelay, ct);
+            }
+        }
+    }
+
     /// <summary>Собрать параметры подключения и отправить их службе.</summary>
     private async Task SendConnectAsync(PublicServer server, CancellationToken ct)
     {
@@ -365,7 +383,7 @@ public sealed partial class MainViewModel : ObservableObject
     public string? ExcludedAppsCountText => ExcludedApps.Count > 0 ? ExcludedApps.Count.ToString() : null;
 
     public bool SelectedServerIsAwg =>
-        SelectedServer is { } server && VpnProtocolExtensions.ParseProtocol(server.Protocol) == VpnProtocol.Awg;
+        SelectedServer is { } server && VpnProtocolExtensions.ParseProtocol(server.Protocol) == VpnProtocol.AmneziaWg;
 
     /// <summary>Список исключений изменился после подключения — чтобы он вступил в силу, нужно переподключиться.</summary>
     public bool BypassReconnectNeeded =>
@@ -399,7 +417,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void TrackAppliedBypass(IpcEvent evt)
     {
         var active = evt.EffectiveState is VpnState.Connecting or VpnState.Connected or VpnState.Reconnecting;
-        _appliedBypassFingerprint = active && evt.Protocol == VpnProtocol.Vless ? evt.BypassAppsFingerprint : null;
+        _appliedBypassFingerprint = active && evt.Protocol == VpnProtocol.TrustTunnel ? evt.BypassAppsFingerprint : null;
         var unavailable = active && evt.BypassUnavailable;
         if (unavailable == BypassUnavailable) return;
         BypassUnavailable = unavailable;

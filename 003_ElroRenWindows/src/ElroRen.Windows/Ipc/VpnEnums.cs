@@ -9,5 +9,6 @@ namespace ElroRen.Core.Models
         Disconnecting,
         Error,
         Reconnecting,
+        Paused,
     }
 }

@@ -129,17 +129,8 @@ public sealed class IpcClient : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _cts.Cancel();
-        if (_loop is not null)
-        {
-            try
-            {
-                await _loop.ConfigureAwait(false);
-            }
-            catch
-            {
-                // цикл уже остановлен
-            }
-        }
+        // цикл ловит свои ошибки сам и на отмене просто выходит
+        if (_loop is not null) await _loop.ConfigureAwait(false);
         _cts.Dispose();
         _writeLock.Dispose();
     }

@@ -16,6 +16,7 @@ public partial class ToastHost : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+        ActionButton.Click += (_, _) => { _center?.Current?.Action?.Invoke(); Card.Visibility = Visibility.Collapsed; };
     }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -5,8 +5,8 @@ using ElroRen.Service.Cores;
 namespace ElroRen.Tests.Service;
 
 /// <summary>
-/// S3/S5/S6/S7 через VpnManager и настоящий TrustTunnelCore со стенд-ином trusttunnel_client
-/// против эндпоинта на 127.0.0.1.
+/// Подключение, отключение, переподключение после обрыва и восстановление сохранённой сессии
+/// через VpnManager и настоящий TrustTunnelCore со стенд-ином trusttunnel_client против эндпоинта на 127.0.0.1.
 /// </summary>
 public class VpnManagerTrustTunnelTests
 {

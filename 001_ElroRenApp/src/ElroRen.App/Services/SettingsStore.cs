@@ -61,10 +61,7 @@ public sealed class SettingsStore
     {
         try
         {
-            // через временный файл: оборванная запись не портит прежние настройки
-            var tmp = _path + ".tmp";
-            File.WriteAllText(tmp, Json.Serialize(settings));
-            File.Move(tmp, _path, overwrite: true);
+            File.WriteAllText(_path, Json.Serialize(settings));
         }
         catch (Exception ex)
         {

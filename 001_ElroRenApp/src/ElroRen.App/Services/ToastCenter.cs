@@ -20,12 +20,12 @@ public enum ToastKind
 }
 
 /// <summary>
-/// Одно уведомление за раз: новое заменяет прежнее, каждое уходит само через несколько секунд.
+/// One toast at a time: a new one replaces the last, and each leaves on its own after a few seconds.
 /// </summary>
 public sealed partial class ToastCenter : ObservableObject
 {
     private static readonly TimeSpan ShowFor = TimeSpan.FromSeconds(4);
-    /// <summary>С кнопкой — дольше: пользователю нужно успеть нажать.</summary>
+    /// <summary>Longer with a button: the user needs time to press it.</summary>
     private static readonly TimeSpan ShowWithActionFor = TimeSpan.FromSeconds(8);
 
     [ObservableProperty] private Toast? _current;
@@ -43,7 +43,7 @@ public sealed partial class ToastCenter : ObservableObject
     private async Task HideLaterAsync(Toast toast)
     {
         await Task.Delay(toast.ActionText is null ? ShowFor : ShowWithActionFor);
-        // за это время могли показать другое — его не трогаем
+        // another toast may have replaced it meanwhile; leave that one alone
         if (ReferenceEquals(Current, toast)) Current = null;
     }
 }

@@ -103,6 +103,7 @@ public sealed class DiagnosticsService : IAsyncDisposable
                     LogEvent("error", evt.Error);
                 }
                 break;
+            case VpnState.Disconnecting:
             case VpnState.Disconnected:
                 if (prev is VpnState.Connected or VpnState.Paused)
                 {

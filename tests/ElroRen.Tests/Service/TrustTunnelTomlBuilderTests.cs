@@ -36,7 +36,7 @@ public class TrustTunnelTomlBuilderTests
     }
 
     [Fact]
-    public void Certificate_turns_verification_on()
+    public void Server_is_verified_with_or_without_a_certificate()
     {
         var pem = "-----BEGIN CERTIFICATE-----\r\nMIIB\r\n-----END CERTIFICATE-----\n";
         var with = Lines(TrustTunnelTomlBuilder.Build(Tt with { Cert = pem }, false, []));
@@ -44,7 +44,7 @@ public class TrustTunnelTomlBuilderTests
         Assert.Contains("certificate = \"-----BEGIN CERTIFICATE-----\\nMIIB\\n-----END CERTIFICATE-----\\n\"", with);
 
         var without = Lines(TrustTunnelTomlBuilder.Build(Tt, false, []));
-        Assert.Contains("skip_verification = true", without);
+        Assert.Contains("skip_verification = false", without);
         Assert.Contains("certificate = \"\"", without);
     }
 

@@ -49,10 +49,9 @@ public static class TrustTunnelTomlBuilder
         sb.AppendLine($"username = {Quote(tt.Username ?? "")}");
         sb.AppendLine($"password = {Quote(tt.Password ?? "")}");
         sb.AppendLine("client_random = \"\"");
-        bool hasCert = !string.IsNullOrWhiteSpace(tt.Cert);
-        // С сертификатом из payload сервер проверяется по нему; без сертификата
-        // проверка отключается.
-        sb.AppendLine($"skip_verification = {(hasCert ? "false" : "true")}");
+        // С сертификатом из payload сервер проверяется по нему; без сертификата —
+        // по системному хранилищу. Проверка не отключается.
+        sb.AppendLine("skip_verification = false");
         sb.AppendLine($"certificate = {QuoteMultiline(tt.Cert ?? "")}");
         sb.AppendLine("upstream_protocol = \"http2\"");
         sb.AppendLine("anti_dpi = false");

@@ -100,10 +100,10 @@ public sealed class DeviceIdentity
 
     private string EnsureDeviceId()
     {
-        var existing = _store.Read("deviceId");
+        var existing = _store.Read(SecureStore.KeyDeviceId);
         if (!string.IsNullOrWhiteSpace(existing)) return existing;
         var id = Guid.NewGuid().ToString();
-        _store.Write("deviceId", id);
+        _store.Write(SecureStore.KeyDeviceId, id);
         return id;
     }
 

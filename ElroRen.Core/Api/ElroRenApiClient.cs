@@ -193,7 +193,7 @@ public sealed class ElroRenApiClient
         catch (JsonException jex)
         {
             // Response was not a valid JSON document at all (truncated body, HTML error page, etc).
-            throw new ApiException(status, jex.Message, "Сервер вернул неожиданный ответ. Попробуйте позже.");
+            throw new ApiException(status, jex.Message, ApiException.UnexpectedResponseText);
         }
     }
 

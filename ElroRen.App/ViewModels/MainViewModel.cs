@@ -779,7 +779,7 @@ public sealed partial class MainViewModel : ObservableObject
         KillSwitch = evt.KillSwitch;
         RuBypass = evt.RuBypass;
         _preferredSlug = slug; // сервер работающего тоннеля важнее сохранённого при запуске приложения
-        if (SelectedServer?.Slug != slug && Servers.FirstOrDefault(s => s.Slug == slug) is { } proto) SelectedServer = proto;
+        if (SelectedServer?.Slug != slug && Servers.FirstOrDefault(s => s.Slug == slug) is { } server) SelectedServer = server;
     }
 
     /// <summary>Сервера могли ещё не приехать — ждём, но не дольше <see cref="AutoConnectAttempts"/> попыток и только если пользователь не начал сам.</summary>

@@ -34,7 +34,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     [ObservableProperty] private bool _serviceConnected;
     [ObservableProperty] private VpnState _state = VpnState.Disconnected;
-    [ObservableProperty] private string _trafficText = "↓ 0 Б  ↑ 0 Б";
+    [ObservableProperty] private string _trafficText = ZeroTrafficText;
     private const string ZeroTrafficText = "↓ 0 Б  ↑ 0 Б";
     [ObservableProperty] private string? _errorText;
     [ObservableProperty] private string? _noticeText;

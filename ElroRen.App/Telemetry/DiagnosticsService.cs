@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using ElroRen.App.Ipc;
 using ElroRen.App.Services;
+using ElroRen.Core;
 using ElroRen.Core.Api;
 using ElroRen.Core.Ipc;
 using ElroRen.Core.Models;
@@ -21,7 +22,7 @@ public sealed class DiagnosticsService : IAsyncDisposable
     private const int FlushThreshold = 20;
     private const int MaxBuffer = 500;
     private const int FreezeCycles = 3;
-    private static readonly string AppVersion = "win-0.1.23";
+    private static readonly string AppVersion = "win-" + AppInfo.VersionName;
 
     private readonly ElroRenApiClient _api;
     private readonly IpcClient _ipc;

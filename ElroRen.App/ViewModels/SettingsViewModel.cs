@@ -2,6 +2,7 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ElroRen.App.Services;
+using ElroRen.Core;
 
 namespace ElroRen.App.ViewModels;
 
@@ -17,7 +18,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     public MainViewModel Home { get; }
 
-    public string Version => "0.1.23";
+    public string Version => AppInfo.VersionName;
 
     public event Action? BackRequested;
     public event Action? ExcludedAppsRequested;

@@ -266,8 +266,7 @@ public sealed class TrayIconController : IDisposable
         try
         {
             var uri = new Uri($"pack://application:,,,/ElroRen;component/Assets/Tray/tray-{name}.ico");
-            var resource = Application.GetResourceStream(uri);
-            using var stream = resource?.Stream;
+            using var stream = Application.GetResourceStream(uri)?.Stream;
             if (stream is not null)
             {
                 // Hand the tray a size matching the small-icon metrics so Windows doesn't downscale

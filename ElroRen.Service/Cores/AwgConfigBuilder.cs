@@ -62,12 +62,12 @@ public static class AwgConfigBuilder
         if (excludedCidrs.Count == 0)
             return allowed;
 
-        var peers = allowed.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        if (!peers.Any(p => p == "0.0.0.0/0"))
+        var peerNets = allowed.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        if (!peerNets.Any(p => p == "0.0.0.0/0"))
             return allowed;
 
-        var exclusions = CidrMath.SubtractFromAll(excludedCidrs);
-        var fullTunnel = peers.Where(p => p != "0.0.0.0/0");
-        return string.Join(", ", exclusions.Concat(fullTunnel));
+        var ipv4MinusExcluded = CidrMath.SubtractFromAll(excludedCidrs);
+        var otherNets = peerNets.Where(p => p != "0.0.0.0/0");
+        return string.Join(", ", ipv4MinusExcluded.Concat(otherNets));
     }
 }

@@ -150,8 +150,8 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
 
     public TunnelStats? GetStats()
     {
-        var gb = AdapterMonitor.GetStats(TrustTunnelTomlBuilder.AdapterName);
-        return gb is null ? null : new TunnelStats { RxBytes = gb.Value.Item1, TxBytes = gb.Value.Item2 };
+        var stats = AdapterMonitor.GetStats(TrustTunnelTomlBuilder.AdapterName);
+        return stats is null ? null : new TunnelStats { RxBytes = stats.Value.RxBytes, TxBytes = stats.Value.TxBytes };
     }
 
     // --- распознавание потока stdout ------------------------------------------------
@@ -187,9 +187,8 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
                 Fail("Соединение с сервером разорвано", "клиент сообщил VPN_SS_DISCONNECTED после подключения");
                 return;
             case TtSignal.RecoveryTimedOut:
-                string shortText = "Не удаётся восстановить соединение с сервером";
                 Fail(
-                    shortText,
+                    "Не удаётся восстановить соединение с сервером",
                     $"восстановление клиента длится дольше {_opt.RecoveryTimeout.TotalSeconds:0} с");
                 return;
         }
@@ -242,9 +241,8 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
 
     private void OnProcessExited(int code)
     {
-        var tracker = _tracker;
         Fail(
-            ExitText(code, connected: tracker?.Connected == true),
+            ExitText(code, connected: _tracker?.Connected == true),
             $"процесс клиента завершился с кодом {code}");
     }
 

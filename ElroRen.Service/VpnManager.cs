@@ -322,7 +322,7 @@ public sealed partial class VpnManager : IAsyncDisposable
             attempt = _attempt;
             session = _session;
         }
-        cause = error ?? "Неизвестная ошибка подключения";
+        cause = error ?? CoreErrors.Unknown;
         _logger.LogWarning("Ядро {Protocol} сообщило об ошибке: {Error}", core.Protocol, cause);
 
         if (attempt is not null)

@@ -184,11 +184,11 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
             case TtSignal.Dropped:
                 // До поднятия туннеля это не «обрыв» — WaitConnectedAsync там
                 // отвечает за честное сообщение; здесь же обрыв ПОСЛЕ connect.
-                Fail("Соединение с сервером разорвано", "клиент сообщил VPN_SS_DISCONNECTED после подключения");
+                Fail(CoreErrors.ConnectionDropped, "клиент сообщил VPN_SS_DISCONNECTED после подключения");
                 return;
             case TtSignal.RecoveryTimedOut:
                 Fail(
-                    "Не удаётся восстановить соединение с сервером",
+                    CoreErrors.RecoveryFailed,
                     $"восстановление клиента длится дольше {_opt.RecoveryTimeout.TotalSeconds:0} с");
                 return;
         }
@@ -234,7 +234,7 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
         // Re-check so a Connected line arriving right at the timeout is not treated as a failure.
         if (tracker.Connected) return true;
         _proc.Stop(TimeSpan.FromSeconds(5));
-        Fail("Сервер не отвечает",
+        Fail(CoreErrors.ServerNotResponding,
              $"VPN_SS_CONNECTED не пришёл за {_opt.ConnectTimeout.TotalSeconds:0} с — авто-откат");
         return false;
     }
@@ -255,8 +255,8 @@ public sealed class TrustTunnelCore : IVpnCore, IAsyncDisposable
     /// </summary>
     private static string ExitText(int? code, bool connected)
         => code is null or 0
-            ? "Не удаётся связаться с сервером"
-            : (connected ? "Подключение неожиданно прервалось" : "Не удалось запустить VPN-подключение");
+            ? CoreErrors.ServerUnreachable
+            : (connected ? CoreErrors.ConnectionInterrupted : CoreErrors.StartFailed);
 
     private void Fail(string message, string detail)
     {

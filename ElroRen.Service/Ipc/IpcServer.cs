@@ -95,7 +95,7 @@ public sealed class IpcServer
             system, PipeAccessRights.FullControl, AccessControlType.Allow));
 
         return NamedPipeServerStreamAcl.Create(
-            "elroren-service",
+            IpcProtocol.PipeName,
             PipeDirection.InOut,
             maxNumberOfServerInstances: MaxInstances,
             transmissionMode: PipeTransmissionMode.Byte,

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Net;
 using System.Text;
 using ElroRen.Core;
@@ -26,7 +25,6 @@ public static class TrustTunnelTomlBuilder
         if (string.IsNullOrWhiteSpace(tt.Host))
             throw new InvalidOperationException("TrustTunnel: host отсутствует в конфиге");
 
-        _ = CultureInfo.InvariantCulture;
         int port = tt.Port ?? 443;
         string address = FormatAddress(tt.Host, port);
         // Если эндпоинт задан IP-адресом, имя для SNI/проверки сертификата — фиксированное;

@@ -248,13 +248,13 @@ public sealed partial class ExcludedAppsViewModel : ObservableObject
     private void AddChecked()
     {
         var chosen = _allRunning.Where(a => a.IsChecked && !a.IsAdded).ToList();
-        var added = chosen.Count(a => TryAdd(a.FullPath));
+        var added = chosen.Where(a => TryAdd(a.FullPath)).ToList();
         PickerOpen = false;
 
-        if (added == 0) return;
+        if (added.Count == 0) return;
         AfterChange();
         _toasts.Show(new Toast(
-            added == 1 ? $"Добавлено: {chosen[0].Name}" : $"Добавлено программ: {added}",
+            added.Count == 1 ? $"Добавлено: {added[0].Name}" : $"Добавлено программ: {added.Count}",
             ToastKind.Success));
     }
 

@@ -269,7 +269,7 @@ public sealed partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task LogoutAsync()
     {
-        if (IsVpnActive && !await DisconnectAndWaitAsync()) return;
+        if (IsVpnActive && !(await DisconnectAndWaitAsync() && CanChangeServer)) return;
         _services.Auth.Logout();
     }
 
@@ -283,7 +283,7 @@ public sealed partial class MainViewModel : ObservableObject
         NoticeText = "Сессия истекла. После отключения VPN войдите заново.";
     }
 
-    /// <returns>Отключилось / уже не подключено. false — демон не ответил, уходить нельзя.</returns>
+    /// <returns>Команда принята; покоя ждём не дольше DisconnectWaitTimeout — отключилось ли, смотрит вызывающий. false — демон не ответил, уходить нельзя.</returns>
     private async Task<bool> DisconnectAndWaitAsync()
     {
         if (!await RequestDisconnectAsync()) return false;

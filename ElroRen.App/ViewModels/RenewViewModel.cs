@@ -24,6 +24,7 @@ public sealed partial class RenewViewModel : ObservableObject
     private readonly DispatcherTimer _poll;
     private DateTimeOffset? _endBefore;
     private IReadOnlyList<PublicPlan> _allPlans = Array.Empty<PublicPlan>();
+    private bool _active;
 
     [ObservableProperty] private RenewStep _step;
     [ObservableProperty] private string? _errorText;
@@ -89,6 +90,7 @@ public sealed partial class RenewViewModel : ObservableObject
     /// <summary>Loads plans and payment methods (and a still-open manual order, if there is one).</summary>
     public async Task ActivateAsync()
     {
+        _active = true;
         ErrorText = null;
         Step = RenewStep.Loading;
         OnPropertyChanged(nameof(Title));
@@ -121,7 +123,11 @@ public sealed partial class RenewViewModel : ObservableObject
     }
 
     /// <summary>Stops polling when the renewal screen is left.</summary>
-    public void Deactivate() => _poll.Stop();
+    public void Deactivate()
+    {
+        _active = false;
+        _poll.Stop();
+    }
 
     [RelayCommand]
     private Task RetryLoadAsync() => ActivateAsync();
@@ -408,6 +414,7 @@ public sealed partial class RenewViewModel : ObservableObject
     private void RestartPoll(TimeSpan interval)
     {
         _poll.Stop();
+        if (!_active) return; // screen left while a request was in flight
         _poll.Interval = interval;
         _poll.Start();
     }

@@ -233,6 +233,7 @@ public sealed class AmneziaWgCore : IVpnCore
 
             if (!IsServiceRunning())
             {
+                ct.ThrowIfCancellationRequested(); // службу снимает штатное отключение
                 _logger.LogWarning("AWG: служба туннеля {Name} остановлена снаружи", TunnelName);
                 Fail(CoreErrors.ConnectionInterrupted, rollback: false);
                 return;

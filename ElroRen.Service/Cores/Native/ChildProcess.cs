@@ -157,9 +157,10 @@ internal sealed class ChildProcess : IDisposable
         {
             lock (_logLock)
             {
-                // Если лог ещё не открыт, открываем его лениво, чтобы не потерять вывод.
-                _logFile ??= new StreamWriter(Path.Combine(LogDirectory(), _tag + ".log"), append: true) { AutoFlush = true };
-                _logFile.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{stream}] {line}");
+                var text = $"{DateTime.Now:HH:mm:ss.fff} [{stream}] {line}";
+                // Если лог не открыт (или уже закрыт Stop), дописываем строку, не держа файл, чтобы не потерять вывод.
+                if (_logFile is null) File.AppendAllText(Path.Combine(LogDirectory(), _tag + ".log"), text + Environment.NewLine);
+                else _logFile.WriteLine(text);
             }
         }
         catch { }
